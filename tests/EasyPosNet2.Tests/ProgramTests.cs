@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EasyPosNet2.Tests
@@ -36,20 +39,14 @@ namespace EasyPosNet2.Tests
             return File.ReadAllText(file).Trim();
         }
 
-        private static Process StartReader()
+        // A Saman purchase or connection test over the network, against the reader stand-in.
+        private static string PosWithReader(string price)
         {
-            var reader = Mono("stubs/PosTerminal/bin/Debug/net48/PosTerminal.exe");
+            using var reader = Mono("stubs/PosTerminal/bin/Debug/net48/PosTerminal.exe");
             reader.StandardOutput.ReadLine(); // it prints once it listens
-            return reader;
-        }
-
-        [Fact]
-        public void PurchaseOverNetworkLeavesTheReadersApproval()
-        {
-            using var reader = StartReader();
             try
             {
-                Assert.Equal("تراکنش موفق: مبلغ 150000 ریال تایید شد", Pos("1", "1", "127.0.0.1", "_", "150000"));
+                return Pos("1", "1", "127.0.0.1", "_", price);
             }
             finally
             {
@@ -58,16 +55,27 @@ namespace EasyPosNet2.Tests
         }
 
         [Fact]
-        public void PriceBelowZeroTestsTheConnection()
+        public void PurchaseOverNetworkLeavesTheReadersApproval() =>
+            Assert.Equal("تراکنش موفق: مبلغ 150000 ریال تایید شد", PosWithReader("150000"));
+
+        [Fact]
+        public void PriceBelowZeroTestsTheConnection() =>
+            Assert.Equal("کارت خوان آماده است", PosWithReader("-1"));
+
+        [Fact]
+        public void NoAnswerWithinAMinuteIsReported()
         {
-            using var reader = StartReader();
+            var silentReader = new TcpListener(IPAddress.Loopback, 8888); // PcPosFactory.LanPort; takes the request, never answers
+            silentReader.Start();
             try
             {
-                Assert.Equal("کارت خوان آماده است", Pos("1", "1", "127.0.0.1", "_", "-1"));
+                var unknownDevice = Task.Run(() => Pos("2", "1", "127.0.0.1", "_", "150000")); // PosNet sends nothing to it
+                Assert.Equal("عدم پاسخ", Pos("1", "1", "127.0.0.1", "_", "150000"));
+                Assert.Equal("عدم پاسخ", unknownDevice.Result);
             }
             finally
             {
-                reader.Kill();
+                silentReader.Stop();
             }
         }
 

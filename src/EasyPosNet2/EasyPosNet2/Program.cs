@@ -42,7 +42,7 @@ namespace EasyPosNet2
 
             _pos.ResultReceived += Pos_ResultReceived;
             _pos.PosSend(price);
-            Console.ReadLine();
+            System.Windows.Forms.Application.Run();
         }
 
         private static void ShowResult(string res)

@@ -121,6 +121,7 @@ namespace ValdaLor.Classes
                     ShowResult(@"کارت خوان تعریف نشده است");
                     return;
             }
+            _timer.Start();
            
 
             if (price <= -1 && DeviceID != 1)
