@@ -63,7 +63,7 @@ namespace EasyPosNet2.Tests
             Assert.Equal("کارت خوان آماده است", PosWithReader("-1"));
 
         [Fact]
-        public void NoAnswerWithinAMinuteIsReported()
+        public async Task NoAnswerWithinAMinuteIsReported()
         {
             var silentReader = new TcpListener(IPAddress.Loopback, 8888); // PcPosFactory.LanPort; takes the request, never answers
             silentReader.Start();
@@ -71,7 +71,7 @@ namespace EasyPosNet2.Tests
             {
                 var unknownDevice = Task.Run(() => Pos("2", "1", "127.0.0.1", "_", "150000")); // PosNet sends nothing to it
                 Assert.Equal("عدم پاسخ", Pos("1", "1", "127.0.0.1", "_", "150000"));
-                Assert.Equal("عدم پاسخ", unknownDevice.Result);
+                Assert.Equal("عدم پاسخ", await unknownDevice);
             }
             finally
             {
