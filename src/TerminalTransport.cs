@@ -146,7 +146,7 @@ namespace TerminalTransport
             }
 
             data = StringDecoder.Decode(1625425247 ^ 1625425529).PadLeft(2, ' ') + data.Length.ToString().PadLeft(3, '0') + data;
-            Console.WriteLine(data);
+            Console.WriteLine(string.IsNullOrEmpty(Pan) ? data : data.Replace(Pan, new string('*', Pan.Length)));
             LastRequest = data;
             return Encoding.GetEncoding(1256)
                            .GetBytes(data.Length.ToString().PadLeft(4, '0') + data);
@@ -186,6 +186,7 @@ namespace TerminalTransport
             catch (Exception ex)
             {
                 Console.WriteLine(StringDecoder.Decode(unchecked(-(585853909)) ^ -585853179) + ex.Message);
+                RaiseResponse(ex.Message);
                 serialPort?.Close();
             }
         }
@@ -196,7 +197,7 @@ namespace TerminalTransport
             while (buffer.Length < 4) buffer += serialPort.ReadExisting();
 
             int total = int.Parse(buffer.Substring(0, 4));
-            while (buffer.Length < total) buffer += serialPort.ReadExisting();
+            while (buffer.Length < total + 4) buffer += serialPort.ReadExisting();
 
             Console.WriteLine(StringDecoder.Decode(unchecked(-971452582 + -1779616193) ^ 1543898831) + buffer);
             LastResponse.RawResponse = buffer;
@@ -223,6 +224,7 @@ namespace TerminalTransport
             catch (Exception ex)
             {
                 Console.WriteLine(StringDecoder.Decode(-1218709787 ^ -1218710133) + ex.Message);
+                RaiseResponse(ex.Message);
                 tcpClient?.Close();
             }
         }
@@ -230,8 +232,11 @@ namespace TerminalTransport
         private void ReadTcpResponse(NetworkStream stream)
         {
             byte[] data = new byte[500];
-            stream.Read(data, 0, 500);
-            LastResponse.RawResponse = Encoding.ASCII.GetString(data);
+            string buffer = "";
+            int count;
+            while ((buffer.Length < 4 || buffer.Length < int.Parse(buffer.Substring(0, 4)) + 4) && (count = stream.Read(data, 0, 500)) > 0)
+                buffer += Encoding.ASCII.GetString(data, 0, count);
+            LastResponse.RawResponse = buffer;
             RaiseResponse(LastResponse.RawResponse);
             tcpClient.Close();
         }

@@ -426,7 +426,7 @@ namespace EasyPosNet2.Devices
 			NovinPosResponse result = default(NovinPosResponse);
 			try
 			{
-				if (data.Substring(0, 7) != "E")
+				if (data.Substring(0, 1) != "E")
 				{
 					result.Valid = false;
 					return result;
