@@ -42,7 +42,7 @@ namespace ValdaLor.Classes
             _timer.Tick += timer_Tick;
 
             _pcPosSaman = new PcPosFactory();
-            _pcPosSaman.PosResultReceived+= pcPosPax_PosResultReceived;
+            _pcPosSaman.PosResultReceived+= pcPosSaman_PosResultReceived;
 
         }
 
@@ -65,8 +65,7 @@ namespace ValdaLor.Classes
 
        private string CorrectRes(string res)
         {
-            var result = res;
-            result = result.ToLower();
+            var result = res.ToLower();
             var pos = result.IndexOf(@"msg =");
             if (pos >= 0)
             {
@@ -109,8 +108,8 @@ namespace ValdaLor.Classes
                         return;
                     }
 
-                    var res = SerialPort.GetPortNames();
-                    if (res.Length == 0)
+                    var ports = SerialPort.GetPortNames();
+                    if (ports.Length == 0)
                     {
                         ShowResult(@"دستگاه به پورت USB متصل نیست");
                         return;
@@ -129,9 +128,9 @@ namespace ValdaLor.Classes
                 price = 10000;
             }
 
-            var caseew = (DeviceID == 3 || DeviceID == 4 ) ? 1 : MethodID;
+            var methodId = (DeviceID == 3 || DeviceID == 4 ) ? 1 : MethodID;
 
-            switch (caseew)
+            switch (methodId)
             {
                 case 1:
                     SendByProgram(price);
@@ -168,19 +167,19 @@ namespace ValdaLor.Classes
             _pcPosSaman.Initialization(ResponseLanguage.Persian, 3, AsyncType.Async);
 
 
-            var thread1 = new Thread(() => {
+            var thread = new Thread(() => {
                 if (price >= 0)
                     _pcPosSaman.PcStarterPurchase(price.ToString("0"), "", "", "", "", "", "", -1, null, -1L);
                 else
                     _pcPosSaman.ConnectionTest();
             });
-            thread1.Start();
+            thread.Start();
 
 
         }
 
 
-        void pcPosPax_PosResultReceived(PosResult posResult)
+        void pcPosSaman_PosResultReceived(PosResult posResult)
         {
             
                 ShowResult( posResult.ResponseDescription);
