@@ -283,8 +283,7 @@ namespace EasyPosNet2.Devices
 				serialPort.DiscardInBuffer();
 				serialPort.DiscardOutBuffer();
 				receivedData = "";
-				string s = BuildRequest(ConnectionType);
-				byte[] bytes = Encoding.ASCII.GetBytes(s);
+				byte[] bytes = Encoding.ASCII.GetBytes(BuildRequest(ConnectionType));
 				serialPort.Write(bytes, 0, bytes.Length);
 				if (ConnectionType == 2)
 				{
@@ -346,22 +345,21 @@ namespace EasyPosNet2.Devices
 				socket.Blocking = true;
 				socket.SendTimeout = 1000;
 				socket.ReceiveTimeout = 20000;
-				string s = BuildRequest(1);
-				byte[] bytes = Encoding.ASCII.GetBytes(s);
+				byte[] bytes = Encoding.ASCII.GetBytes(BuildRequest(1));
 				socket.Send(bytes);
-				byte[] array = new byte[1024];
+				byte[] buffer = new byte[1024];
 				try
 				{
-					int count = socket.Receive(array);
-					char[] array2 = new char[count];
-					Encoding.UTF8.GetDecoder().GetChars(array, 0, count, array2, 0);
-					receivedData = new string(array2);
+					int count = socket.Receive(buffer);
+					char[] chars = new char[count];
+					Encoding.UTF8.GetDecoder().GetChars(buffer, 0, count, chars, 0);
+					receivedData = new string(chars);
 					NovinPosResponse novinPosResponse = ParseResponse(receivedData);
 					RaiseResponse(novinPosResponse.ResponseText);
 				}
-				catch (SocketException ex2)
+				catch (SocketException ex)
 				{
-					MessageBox.Show(ex2.Message);
+					MessageBox.Show(ex.Message);
 					socket.Close();
 					return;
 				}
@@ -371,19 +369,17 @@ namespace EasyPosNet2.Devices
 				socket.Blocking = true;
 				socket.SendTimeout = 5000;
 				socket.ReceiveTimeout = 20000;
-				string s2 = BuildRequest(2);
-				byte[] bytes2 = Encoding.ASCII.GetBytes(s2);
-				socket.Send(bytes2);
-				string s3 = BuildRequest(1);
-				bytes2 = Encoding.ASCII.GetBytes(s3);
-				byte[] array3 = new byte[1024];
-				int count2 = socket.Receive(array3);
-				char[] array4 = new char[count2];
+				byte[] bytes = Encoding.ASCII.GetBytes(BuildRequest(2));
+				socket.Send(bytes);
+				bytes = Encoding.ASCII.GetBytes(BuildRequest(1));
+				byte[] buffer = new byte[1024];
+				int count = socket.Receive(buffer);
+				char[] chars = new char[count];
 				Decoder decoder = Encoding.UTF8.GetDecoder();
-				decoder.GetChars(array3, 0, count2, array4, 0);
-				string text = new string(array4);
-				NovinPosResponse novinPosResponse2 = ParseResponse(text);
-				if (!novinPosResponse2.Valid || novinPosResponse2.ResponseCode == 99)
+				decoder.GetChars(buffer, 0, count, chars, 0);
+				string text = new string(chars);
+				NovinPosResponse novinPosResponse = ParseResponse(text);
+				if (!novinPosResponse.Valid || novinPosResponse.ResponseCode == 99)
 				{
 					MessageBox.Show(text);
 					if (socket.Connected)
@@ -393,13 +389,13 @@ namespace EasyPosNet2.Devices
 					}
 					return;
 				}
-				socket.Send(bytes2);
-				count2 = socket.Receive(array3);
-				array4 = new char[count2];
-				decoder.GetChars(array3, 0, count2, array4, 0);
-				receivedData = new string(array4);
-				novinPosResponse2 = ParseResponse(receivedData);
-				RaiseResponse(novinPosResponse2.ResponseText);
+				socket.Send(bytes);
+				count = socket.Receive(buffer);
+				chars = new char[count];
+				decoder.GetChars(buffer, 0, count, chars, 0);
+				receivedData = new string(chars);
+				novinPosResponse = ParseResponse(receivedData);
+				RaiseResponse(novinPosResponse.ResponseText);
 			}
 			if (socket.Connected)
 			{
@@ -431,45 +427,45 @@ namespace EasyPosNet2.Devices
 					result.Valid = false;
 					return result;
 				}
-				int num = 7;
-				int num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.TerminalId = data.Substring(num, num2);
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.Stan = data.Substring(num, num2);
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.Rnn = data.Substring(num, num2);
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.BatchNumber = data.Substring(num, num2);
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				if (num2 > 0)
+				int index = 7;
+				int length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.TerminalId = data.Substring(index, length);
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.Stan = data.Substring(index, length);
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.Rnn = data.Substring(index, length);
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.BatchNumber = data.Substring(index, length);
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				if (length > 0)
 				{
-					result.ResponseType = int.Parse(data.Substring(num, num2));
+					result.ResponseType = int.Parse(data.Substring(index, length));
 				}
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				if (num2 > 0)
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				if (length > 0)
 				{
-					result.ResponseCode = int.Parse(data.Substring(num, num2));
+					result.ResponseCode = int.Parse(data.Substring(index, length));
 				}
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.Pan = data.Substring(num, num2);
-				num += num2;
-				num2 = ushort.Parse(data.Substring(num, 2));
-				num += 2;
-				result.Time = data.Substring(num, num2);
-				num += num2;
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.Pan = data.Substring(index, length);
+				index += length;
+				length = ushort.Parse(data.Substring(index, 2));
+				index += 2;
+				result.Time = data.Substring(index, length);
+				index += length;
 				result.Valid = true;
 				return result;
 			}
@@ -502,8 +498,7 @@ namespace EasyPosNet2.Devices
 				pollTimer.Stop();
 				return;
 			}
-			string s2 = BuildRequest(ConnectionType);
-			byte[] bytes = Encoding.ASCII.GetBytes(s2);
+			byte[] bytes = Encoding.ASCII.GetBytes(BuildRequest(ConnectionType));
 			serialPort.Write(bytes, 0, bytes.Length);
 		}
 	}
