@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ValdaLor.Classes;
+using StringTable;
 
 namespace DeviceLink
 {
@@ -78,8 +79,8 @@ namespace DeviceLink
 		{
 			fields = new Dictionary<string, string>();
 			reply = new Response();
-			SetOperatorCode(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-2009081472 ^ -1934367051 ^ 76300111));
-			SetSiteCode(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-1396507099 ^ -1396506975));
+			SetOperatorCode(StringDecoder.Decode(-2009081472 ^ -1934367051 ^ 76300111));
+			SetSiteCode(StringDecoder.Decode(-1396507099 ^ -1396506975));
 		}
 
 		public void AddResponseReceived(ResponseHandler handler)
@@ -111,17 +112,17 @@ namespace DeviceLink
 		private void BuildFields()
 		{
 			fields.Clear();
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-1636351147 ^ -1636351039), GetSiteCode());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(-(-1323042330)) ^ 1323042438), GetDeviceId());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(96332622 ^ 96332778), GetOperatorCode());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(1304435546 ^ 1304435702), GetPassword());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(1500570929 + -506933476) ^ 993637625), GetTerminal());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(1500570929 + -506933476) ^ 993637617), GetBatch());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(286375550 ^ 1979854579 ^ 1729335369), GetChannel());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-395130482 ^ -395130558), GetLanguage());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(202100435 ^ 202100231), GetVersion());
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-1482153955 ^ -1482153791), "");
-			fields.Add(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-479899058 ^ -479898966), StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-2146582064 << 2 ^ 3606444));
+			fields.Add(StringDecoder.Decode(-1636351147 ^ -1636351039), GetSiteCode());
+			fields.Add(StringDecoder.Decode(unchecked(-(-1323042330)) ^ 1323042438), GetDeviceId());
+			fields.Add(StringDecoder.Decode(96332622 ^ 96332778), GetOperatorCode());
+			fields.Add(StringDecoder.Decode(1304435546 ^ 1304435702), GetPassword());
+			fields.Add(StringDecoder.Decode(unchecked(1500570929 + -506933476) ^ 993637625), GetTerminal());
+			fields.Add(StringDecoder.Decode(unchecked(1500570929 + -506933476) ^ 993637617), GetBatch());
+			fields.Add(StringDecoder.Decode(286375550 ^ 1979854579 ^ 1729335369), GetChannel());
+			fields.Add(StringDecoder.Decode(-395130482 ^ -395130558), GetLanguage());
+			fields.Add(StringDecoder.Decode(202100435 ^ 202100231), GetVersion());
+			fields.Add(StringDecoder.Decode(-1482153955 ^ -1482153791), "");
+			fields.Add(StringDecoder.Decode(-479899058 ^ -479898966), StringDecoder.Decode(-2146582064 << 2 ^ 3606444));
 		}
 
 		private static string Field(string key, string value)
@@ -141,34 +142,34 @@ namespace DeviceLink
 			}
 			if (!string.IsNullOrEmpty(GetCustomParams()))
 			{
-				SetCustomParams(GetCustomParams().Replace(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(1962216203 ^ 1962216441), StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(-820687909 + -352642220) ^ -1173329963)));
+				SetCustomParams(GetCustomParams().Replace(StringDecoder.Decode(1962216203 ^ 1962216441), StringDecoder.Decode(unchecked(-820687909 + -352642220) ^ -1173329963)));
 				foreach (string line in GetCustomParams().Split(new char[] { '\n' }))
 				{
 					string[] pair = line.Split(new char[] { '=' });
 					if (pair.Length == 2)
 					{
-						string entry = Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(925247256 ^ 925247000), pair[0])
-							+ Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(-2109073370 + -926977725) ^ 1258916341), pair[1]);
-						body += Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(~-571581320 ^ 571581071), entry);
+						string entry = Field(StringDecoder.Decode(925247256 ^ 925247000), pair[0])
+							+ Field(StringDecoder.Decode(unchecked(-2109073370 + -926977725) ^ 1258916341), pair[1]);
+						body += Field(StringDecoder.Decode(~-571581320 ^ 571581071), entry);
 					}
 				}
 			}
 			if (!string.IsNullOrEmpty(GetExtraParams()))
 			{
-				SetExtraParams(GetExtraParams().Replace(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(515721701 ^ 515721495), StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-334540835 ^ -334541017)));
+				SetExtraParams(GetExtraParams().Replace(StringDecoder.Decode(515721701 ^ 515721495), StringDecoder.Decode(-334540835 ^ -334541017)));
 				foreach (string line in GetExtraParams().Split(new char[] { '\n' }))
 				{
 					string[] pair = line.Split(new char[] { '=' });
 					if (pair.Length == 2)
 					{
-						string entry = Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(1122886250 ^ 1122886522), pair[0])
-							+ Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(987224318 + 1633544904) ^ -1674198306), pair[1]);
-						body += Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-1013382246 ^ -1013382470), entry)
-							+ Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(2147031856 + 1306574342) ^ -841361378), entry);
+						string entry = Field(StringDecoder.Decode(1122886250 ^ 1122886522), pair[0])
+							+ Field(StringDecoder.Decode(unchecked(987224318 + 1633544904) ^ -1674198306), pair[1]);
+						body += Field(StringDecoder.Decode(-1013382246 ^ -1013382470), entry)
+							+ Field(StringDecoder.Decode(unchecked(2147031856 + 1306574342) ^ -841361378), entry);
 					}
 				}
 			}
-			string request = Field(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-1192348192 ^ -1192348464), body);
+			string request = Field(StringDecoder.Decode(-1192348192 ^ -1192348464), body);
 			SetLastRequest(request);
 			Encoding encoding = Encoding.GetEncoding(1256);
 			string framed = request.Length.ToString().PadLeft(4, '0') + request;
@@ -210,7 +211,7 @@ namespace DeviceLink
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-2135340543 ^ -2135340231) + ex.Message);
+				Console.WriteLine(StringDecoder.Decode(-2135340543 ^ -2135340231) + ex.Message);
 				serialPort?.Close();
 			}
 		}
@@ -222,12 +223,12 @@ namespace DeviceLink
 			{
 				text += serialPort.ReadExisting();
 			}
-			int num = int.Parse(text.Substring(0, 4));
-			while (text.Length < num)
+			int total = int.Parse(text.Substring(0, 4));
+			while (text.Length < total)
 			{
 				text += serialPort.ReadExisting();
 			}
-			Console.WriteLine(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(-334540835 ^ -334541123) + text);
+			Console.WriteLine(StringDecoder.Decode(-334540835 ^ -334541123) + text);
 			GetReply().RawResponse = text;
 			RaiseResponse(GetReply().RawResponse);
 			serialPort.Close();
@@ -257,7 +258,7 @@ namespace DeviceLink
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(1458116040 ^ 1458115760) + ex.Message);
+				Console.WriteLine(StringDecoder.Decode(1458116040 ^ 1458115760) + ex.Message);
 				tcpClient?.Close();
 			}
 		}
@@ -310,7 +311,7 @@ namespace DeviceLink
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(StringTable.Mva7l92sNCQprWmDWWF.bs1x2PKSSa(unchecked(-(-1087527264)) ^ 1087527154) + ex.Message);
+				Console.WriteLine(StringDecoder.Decode(unchecked(-(-1087527264)) ^ 1087527154) + ex.Message);
 				result = false;
 			}
 			return result;
